@@ -125,12 +125,14 @@ namespace RFID_Library.Tests
             Open("0415AB3C7F\n0F0302A1B5\n", 100);
             Assert.Equal('\n', reader.ReadByte());
             Assert.Equal("0415AB3C7F", reader.ReadTo("\r"));
-            Assert.Equal('\n', reader.ReadChar());
-            Assert.Equal("0F0302A1B5\r", reader.ReadExisting());
+            Assert.Equal("", reader.ReadLine());
+            Assert.Equal('0', reader.ReadChar());
+            Assert.Equal("F0302A1B5\r", reader.ReadExisting());
 
             // ReadLine runs apart, so that a read that never times out fails rather than hangs.
             Task readLine = Task.Run(() => Assert.Throws<TimeoutException>(() => reader.ReadLine()));
-            Assert.True(readLine.Wait(5000));
+            WaitUntil(() => readLine.IsCompleted);
+            Assert.Equal(TaskStatus.RanToCompletion, readLine.Status);
         }
 
         [Fact]
