@@ -507,16 +507,41 @@ namespace RFID_Library
             // SerialPort raises DataReceived on a worker thread rather than the UI thread, so
             // RFID_DataReceived handlers run there too and must marshal onto the form before
             // touching any control. Everything buffered at that moment is passed as one string, so
-            // a single tag may arrive split across several calls.
-            OnDataReceived(communicationPort.ReadExisting());
+            // a single tag may arrive split across several calls. The port is taken from sender,
+            // because another thread may have released or replaced it since the event was raised.
+            string data;
+
+            try
+            {
+                data = ((SerialPort)sender).ReadExisting();
+            }
+            catch (InvalidOperationException)
+            {
+                // The port was closed in the meantime, and its pending input with it.
+                return;
+            }
+
+            OnDataReceived(data);
         }
 
         private void communicationPort_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
             // This passes whatever text happens to be buffered, not a description of the error,
             // and it may be empty. The error type is in e.EventType, which is not forwarded. Like
-            // the other port events, this runs on a worker thread.
-            OnPortError(communicationPort.ReadExisting());
+            // the other port events, this runs on a worker thread, where the port may have been
+            // released in the meantime.
+            string data;
+
+            try
+            {
+                data = ((SerialPort)sender).ReadExisting();
+            }
+            catch (InvalidOperationException)
+            {
+                return;
+            }
+
+            OnPortError(data);
         }
 
         protected void OnPinChanged()

@@ -210,7 +210,11 @@ namespace System.IO.Ports
             }
         }
 
-        private void Arrive(string data)
+        /// <summary>
+        /// The reader sends data. For a test playing the device, it also stands for an event that was
+        /// already on its way when the port closed.
+        /// </summary>
+        public void Arrive(string data)
         {
             bool enough;
 
@@ -251,6 +255,11 @@ namespace System.IO.Ports
 
         public string ReadExisting()
         {
+            if (isOpen == false)
+            {
+                throw new InvalidOperationException("The port is closed.");
+            }
+
             lock (input)
             {
                 string data = input.ToString();

@@ -110,6 +110,12 @@ namespace RFID_Library.Tests
             Open("0415AB3C7F\n0F0302A1B5\n", 1);
             WaitUntil(() => received.Length >= 24);
             Assert.Equal("\n0415AB3C7F\r\n0F0302A1B5\r", received.ToString());
+
+            // Data whose event was on its way when the reader was released is dropped.
+            SerialPort port = reader.CommunicationPort;
+            reader.Dispose();
+            port.Arrive("\n0415AB3C7F\r");
+            Assert.Equal("\n0415AB3C7F\r\n0F0302A1B5\r", received.ToString());
         }
 
         [Fact]
@@ -172,6 +178,11 @@ namespace RFID_Library.Tests
             Assert.Equal(1, pinChanges);
             Assert.Equal('\n', reader.ReadByte());
             reader.CommunicationPort.ReportLineError();
+            Assert.Equal("0415AB3C7F\r", error);
+
+            SerialPort port = reader.CommunicationPort;
+            reader.Dispose();
+            port.ReportLineError();
             Assert.Equal("0415AB3C7F\r", error);
         }
 
