@@ -51,13 +51,12 @@ namespace RFID_Library
         }
 
         /// <summary>
-        /// The finalizer calls the public Dispose, which releases the port even on the finalizer
-        /// thread. That path can end up closing or flushing the port and raising events while the
-        /// object is already being finalized.
+        /// The finalizer leaves the port alone: by then the SerialPort may already have been
+        /// finalized, and it releases its own handle.
         /// </summary>
         ~ParallaxRFID()
         {
-            Dispose();
+            Dispose(false);
         }
 
         public bool Initialized
@@ -611,7 +610,7 @@ namespace RFID_Library
         /// </summary>
         private void Dispose(bool bDisposing)
         {
-            if (!this.disposed)
+            if (!this.disposed && bDisposing)
             {
                 ReleaseCommunicationPort();
             }
