@@ -506,41 +506,43 @@ namespace RFID_Library
             // SerialPort raises DataReceived on a worker thread rather than the UI thread, so
             // RFID_DataReceived handlers run there too and must marshal onto the form before
             // touching any control. Everything buffered at that moment is passed as one string, so
-            // a single tag may arrive split across several calls. The port is taken from sender,
-            // because another thread may have released or replaced it since the event was raised.
-            string data;
+            // a single tag may arrive split across several calls.
+            string data = ReadExistingFrom(sender);
 
-            try
+            if (data != null)
             {
-                data = ((SerialPort)sender).ReadExisting();
+                OnDataReceived(data);
             }
-            catch (InvalidOperationException)
-            {
-                // The port was closed in the meantime, and its pending input with it.
-                return;
-            }
-
-            OnDataReceived(data);
         }
 
         private void communicationPort_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
             // This passes whatever text happens to be buffered, not a description of the error,
             // and it may be empty. The error type is in e.EventType, which is not forwarded. Like
-            // the other port events, this runs on a worker thread, where the port may have been
-            // released in the meantime.
-            string data;
+            // the other port events, this runs on a worker thread.
+            string data = ReadExistingFrom(sender);
 
+            if (data != null)
+            {
+                OnPortError(data);
+            }
+        }
+
+        /// <summary>
+        /// Reads what is buffered on the port that raised an event. The port is taken from sender,
+        /// because another thread may have released or replaced it since the event was raised. Once
+        /// that port has been closed, and its pending input with it, this returns null.
+        /// </summary>
+        private string ReadExistingFrom(object sender)
+        {
             try
             {
-                data = ((SerialPort)sender).ReadExisting();
+                return ((SerialPort)sender).ReadExisting();
             }
             catch (InvalidOperationException)
             {
-                return;
+                return null;
             }
-
-            OnPortError(data);
         }
 
         protected void OnPinChanged()
